@@ -125,7 +125,7 @@ public sealed class QuickJoin : BaseUnityPlugin
         }
         catch (Exception ex)
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             Logger.LogError($"{feature} disabled: {ex.GetBaseException().Message}");
             return false;
         }
@@ -558,6 +558,11 @@ internal sealed class LastSession
         WorldName = worldName;
         WorldId = worldId;
         Server = server;
+    }
+
+    internal LastSession(PlayerProfile profile, World world, ServerTarget server)
+        : this(profile.GetFilename(), profile.GetPlayerID(), world?.m_name ?? "", world?.m_uid ?? 0, server)
+    {
     }
 
     internal bool IsLocal => Server.Kind == 0;
