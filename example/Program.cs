@@ -30,13 +30,14 @@ public static class Program
     /// <summary>
     /// The game folder keeps the cfg and the plugin's files under BepInEx/config.
     /// </summary>
-    internal static void Load(string folder)
+    internal static QuickJoin Load(string folder)
     {
         Paths.ConfigPath = System.IO.Path.Combine(folder, "BepInEx", "config");
-        new GameObject("BepInEx_Manager").AddComponent<QuickJoin>();
+        QuickJoin plugin = new GameObject("BepInEx_Manager").AddComponent<QuickJoin>();
         Scenes.Load("start");
         Scenes.Update();
         Show();
+        return plugin;
     }
 
     internal static void Run(string line)
