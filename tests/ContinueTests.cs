@@ -38,10 +38,13 @@ public sealed class ContinueTests
         SaveSystem.Worlds[0].m_dataError = World.SaveDataError.Corrupt;
         Play.Settings("");
         Assert.Equal("Start Game", Labels()[0]);
-        Play.Run("delete home", "world home 7", "delete alice", "character alice 2");
+        Play.Run("delete home");
         Play.Settings("");
         Assert.Equal("Start Game", Labels()[0]);
-        Play.Run("delete alice", "character alice 1", "delete home", "world home 7");
+        Play.Run("world home 7", "delete alice", "character alice 2");
+        Play.Settings("");
+        Assert.Equal("Start Game", Labels()[0]);
+        Play.Run("delete alice", "character alice 1");
         Play.Settings("Continue button = false");
         Assert.Equal(new[] { "Start Game", "Settings", "Exit" }, Labels());
         Assert.Equal(3, Play.Plugin.MenuButtons(FejdStartup.instance).Length);
