@@ -93,7 +93,7 @@ public static class Program
                 menu.JoinServer();
                 return true;
             case "tick":
-                Toggle box = ZNet.instance.m_passwordDialog.GetComponentInChildren<Toggle>(false);
+                Toggle box = Box();
                 box.isOn = !box.isOn;
                 return true;
             case "password":
@@ -134,6 +134,11 @@ public static class Program
     internal static Button[] Buttons(FejdStartup menu) =>
         menu && menu.m_mainMenu.activeInHierarchy ? menu.m_mainMenu.GetComponentsInChildren<Button>() : new Button[0];
 
+    /// <summary>
+    /// The password prompt's Remember box, while it shows.
+    /// </summary>
+    internal static Toggle Box() => ZNet.instance.m_passwordDialog.GetComponentInChildren<Toggle>(false);
+
     internal static string Label(Component widget) => widget.GetComponentInChildren<TMP_Text>(true).text;
 
     private static void Show()
@@ -155,11 +160,15 @@ public static class Program
         ZNet network = ZNet.instance;
         if (network && network.m_passwordDialog.gameObject.activeInHierarchy)
         {
-            Toggle box = network.m_passwordDialog.GetComponentInChildren<Toggle>(false);
-            Vector3[] corners = new Vector3[4];
-            box?.transform.GetComponent<RectTransform>().GetWorldCorners(corners);
-            Console.WriteLine(box is null ? "password prompt, no Remember box"
-                : $"password prompt; box \"{Label(box)}\" {(box.isOn ? "ticked" : "unticked")}, top left at {(Vector2)corners[1]}, width {corners[2].x - corners[1].x}");
+            Toggle box = Box();
+            if (box is null)
+                Console.WriteLine("password prompt, no Remember box");
+            else
+            {
+                Vector3[] corners = new Vector3[4];
+                ((RectTransform)box.transform).GetWorldCorners(corners);
+                Console.WriteLine($"password prompt; box \"{Label(box)}\" {(box.isOn ? "ticked" : "unticked")}, top left at {(Vector2)corners[1]}, width {corners[2].x - corners[1].x}");
+            }
         }
         string character = Game.instance?.GetPlayerProfile()?.GetFilename();
         Console.WriteLine(network && network.IsServer() ? $"playing world {ZNet.World.m_name} as {character}" : $"connection: {ZNet.GetConnectionStatus()}, as {character}");

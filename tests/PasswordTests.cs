@@ -13,7 +13,7 @@ public sealed class PasswordTests
     {
         Play.Reset();
         Play.Run("character alice 1", "server localhost:2456 pw", "language Ukrainian", "join alice localhost:2456");
-        Toggle box = Play.Box();
+        Toggle box = Program.Box();
         Assert.Equal(("Запам'ятати пароль", false), (Program.Label(box), box.isOn));
         Vector3[] input = new Vector3[4];
         Vector3[] under = new Vector3[4];
@@ -56,7 +56,7 @@ public sealed class PasswordTests
         Play.Settings("Remember passwords = false");
         Play.Run("join alice localhost:2456");
         Assert.True(Play.Prompting);
-        Assert.Null(Play.Box());
+        Assert.Null(Program.Box());
     }
 
     [Fact]

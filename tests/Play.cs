@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using BepInEx;
-using UnityEngine.UI;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -59,6 +58,4 @@ internal static class Play
         foreach (string line in lines)
             Program.Run(line);
     }
-
-    internal static Toggle Box() => ZNet.instance.m_passwordDialog.GetComponentInChildren<Toggle>(false);
 }

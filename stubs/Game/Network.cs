@@ -146,8 +146,9 @@ public sealed class GameServer
     /// </summary>
     public static void Start(ServerJoinData address, string password)
     {
-        if (!running.TryGetValue(address.ToString(), out GameServer server))
-            running[address.ToString()] = server = new();
+        string key = address.ToString();
+        if (!running.TryGetValue(key, out GameServer server))
+            running[key] = server = new();
         server.Password = password;
     }
 
