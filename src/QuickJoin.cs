@@ -112,8 +112,8 @@ public sealed class QuickJoin : BaseUnityPlugin
 
     /// <summary>
     /// Each feature gets its own Harmony id from its name, for example "password remembering"
-    /// becomes the Guid plus ".password-remembering". UnpatchSelf on failure therefore removes only
-    /// the patches this feature had already applied before the error.
+    /// becomes the Guid plus ".password-remembering". UnpatchAll with that id on failure therefore
+    /// removes only the patches this feature had already applied before the error.
     /// </summary>
     private bool Install(string feature, Action<Harmony> install)
     {
