@@ -50,18 +50,19 @@ public sealed class LoadingTests
     {
         string folder = Path.Combine(Directory.CreateTempSubdirectory().FullName, "store");
         List<string> failures = new();
-        new Storage(folder, (operation, _) => failures.Add(operation)).SavePassword("D/host/2456", "one");
-        Storage storage = new(folder, (operation, _) => failures.Add(operation));
+        Action<string, Exception> failed = (operation, _) => failures.Add(operation);
+        new Storage(folder, failed).SavePassword("D/host/2456", "one");
+        Storage storage = new(folder, failed);
         storage.SavePassword("S/76561/0", "two");
         storage.SaveSession(new("alice", 5, "home", 7, default));
-        Storage restarted = new(folder, (operation, _) => failures.Add(operation));
+        Storage restarted = new(folder, failed);
         Assert.Equal(("one", "two"), (restarted.LoadPassword("D/host/2456"), restarted.LoadPassword("S/76561/0")));
         LastSession session = restarted.LoadSession();
         Assert.Equal(("alice", 5L, "home", 7L, true), (session.Character, session.CharacterId, session.WorldName, session.WorldId, session.IsLocal));
         restarted.ForgetPassword("D/host/2456");
         Assert.Null(restarted.LoadPassword("D/host/2456"));
         Assert.Empty(failures);
-        new Storage(Path.Combine(folder, "last-session.txt"), (operation, _) => failures.Add(operation)).SavePassword("P/id/0", "three");
+        new Storage(Path.Combine(folder, "last-session.txt"), failed).SavePassword("P/id/0", "three");
         Assert.Equal(new[] { "store a password" }, failures);
     }
 
